@@ -14,8 +14,8 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 [BepInPlugin(Id, "Terminal Loadouts", "1.1.4")]
-[BepInDependency("modder-one.ultrakill.grenadelauncher", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("com.modder-two.brutalv1", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(GrenadeLauncherCompatibility.PluginId, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(BrutalV1Compatibility.PluginId, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin {
     public const string Id = "local.terminal-loadouts";
     internal static PresetStore Store = null!;
