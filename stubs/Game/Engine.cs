@@ -77,18 +77,18 @@ public sealed class GameObject : Object {
     internal void Remove(Component component) {
         component.dying = true;
         component.Sync();
+        component.Destroyed();
         component.destroyed = true;
         components.Remove(component);
-        component.Destroyed();
     }
-    /// <summary>OnDisable runs while the objects are still alive, OnDestroy once they compare null.</summary>
+    /// <summary>OnDisable, then OnDestroy, then the objects compare equal to null.</summary>
     internal void DestroyTree() {
         if (dying || !Alive) return;
         var tree = Tree().ToList();
         foreach (var g in tree) g.dying = true;
         foreach (var g in tree) g.Sync();
+        foreach (var c in tree.SelectMany(g => g.components).ToArray()) c.Destroyed();
         foreach (var g in tree) { g.destroyed = true; all.Remove(g); }
-        foreach (var c in tree.SelectMany(g => g.components)) c.Destroyed();
         transform.parent?.children.Remove(transform);
     }
 }

@@ -35,8 +35,8 @@ public class ShopButton : MonoBehaviour {
     /// <summary>The terminal pointer's click: a deactivated button only plays its fail sound.</summary>
     public void OnPointerClick() {
         if (deactivated) return;
-        foreach (var panel in toDeactivate) if (panel) panel.SetActive(false);
         foreach (var panel in toActivate) if (panel) panel.SetActive(true);
+        foreach (var panel in toDeactivate) if (panel) panel.SetActive(false);
         PointerClickSuccess?.Invoke();
     }
 }

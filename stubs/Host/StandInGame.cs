@@ -166,6 +166,8 @@ public sealed class StandInGame : IDisposable {
         if (!target) return "Nothing to click: " + text;
         var field = target.GetComponent<TMP_InputField>();
         if (field) { field.Select(); field.ActivateInputField(); return ""; }
+        // The mouse button stays down for the next frame, as a real click's release comes later.
+        Mouse.current.leftButton.Press();
         var button = target.GetComponent<Button>();
         if (button && button.interactable) button.onClick.Invoke();
         var shopButton = target.GetComponent<ShopButton>();
