@@ -152,7 +152,8 @@ public class MonoBehaviour : Behaviour {
     internal override void Sync() {
         bool active = !dying && gameObject.activeInHierarchy;
         if (active && !awoken) { awoken = true; Send("Awake"); }
-        bool wanted = active && enabled && !dying && gameObject.activeInHierarchy;
+        // Read again after Awake, which may have changed the object's activity.
+        bool wanted = enabled && !dying && gameObject.activeInHierarchy;
         if (wanted && !live) { live = true; Send("OnEnable"); }
         else if (!wanted && live) { live = false; coroutines.Clear(); Send("OnDisable"); }
     }
