@@ -1,17 +1,13 @@
 namespace TerminalLoadouts;
 
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using TerminalLoadouts.Core;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 [BepInPlugin(Id, "Terminal Loadouts", "1.1.4")]
 [BepInDependency(GrenadeLauncherCompatibility.PluginId, BepInDependency.DependencyFlags.SoftDependency)]

@@ -1,6 +1,5 @@
 using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
@@ -9,9 +8,6 @@ using System.Reflection;
 using TerminalLoadouts.Core;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.Events;
-using UnityEngine.InputSystem.UI;
-using UnityEngine.UI;
 
 namespace TerminalLoadouts;
 

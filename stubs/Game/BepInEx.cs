@@ -30,11 +30,6 @@ public static class Paths { public static string ConfigPath { get; set; } }
 public class PluginInfo { public BaseUnityPlugin Instance { get; internal set; } }
 }
 
-namespace BepInEx.Configuration {
-/// <summary>Holds the namespace that the plug-in imports; the plug-in keeps no settings.</summary>
-public sealed class ConfigFile { }
-}
-
 namespace BepInEx.Logging {
 public class ManualLogSource {
     public ManualLogSource(string sourceName) { SourceName = sourceName; }
