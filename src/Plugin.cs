@@ -52,7 +52,7 @@ public sealed class Plugin : BaseUnityPlugin {
     /// terminal turns on.
     /// </summary>
     [HarmonyPatch(typeof(ShopZone), "TurnOn")] private static class RetryAttachPatch { private static void Postfix(ShopZone __instance) => Attach(__instance); }
-    [HarmonyPatch] private static class TypingPointerPatch {
+    [HarmonyPatch] private static class ModalPointerPatch {
         /// <summary>
         /// The type is found by name at runtime because it is not referenced directly.
         /// </summary>
