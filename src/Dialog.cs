@@ -187,7 +187,7 @@ internal sealed class LoadoutDialog : MonoBehaviour {
     }
 
     private IEnumerator FocusAfterOpeningClick() {
-        // The terminal's mouse-up happens as this owner appears. Selecting
+        // The terminal's mouse-up happens as this dialog appears. Selecting
         // now lets the shop's renderer process that same button/drag release
         // and leave the dialog input without focus. Wait for the continued
         // release state before focusing the intended field.
